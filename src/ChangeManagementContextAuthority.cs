@@ -139,7 +139,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 				{
 					// Days and hours are added through the help desk so that, when the policy
 					// obeys operating hours, the deadline counts only working time; for example, 0
-					// days and 4 hours from 4 PM with a 9-to-5 schedule lands on 11 AM the next
+					// days and 4 hours from 4 PM with a 9-to-5 schedule lands on noon the next
 					// working day.
 					dueDate = helpDesk.AddTimeToDateTime(dbSession, serverLocalCreatedDate, changeManagementPolicy.TimeToApprovalDays,
 						changeManagementPolicy.TimeToApprovalHours, 0, changeManagementPolicy.ShouldObeyOperatingHours);

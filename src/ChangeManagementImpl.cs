@@ -161,9 +161,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
                 throw new ArgumentException("Can not apply a ChangeManagementPolicy to a WorkOrder that is already is associated to a RequestForChange.  WorkOrder ID: " + workOrder.Id);
             }
 
-            // The policy runs with the same reason as a save, so save-triggered rule logic
-            // applies.
-            ChangeManagementRuleArgs changeManagementRuleArgs = new ChangeManagementRuleArgs(dbSession, ExecutionReason.WhenObjectIsSaved, workOrder);
+            ChangeManagementRuleArgs changeManagementRuleArgs = new ChangeManagementRuleArgs(dbSession, ExecutionReason.InitialPolicyApplication, workOrder);
 
             using (Rules rules = RulesFactory.GetInstance(dbSession.Credentials))
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Diagnostics;
 
 using TrackIt.Core.BOM.Administration;
 using TrackIt.Core.BOM.ChangeManagement;

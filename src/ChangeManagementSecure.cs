@@ -8,7 +8,6 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 	using TrackIt.Core.Configuration;
 	using TrackIt.Core.Credential;
 	using TrackIt.Core.DataAccess;
-	using TrackIt.Core.Licensing;
 	using TrackIt.Core.Search;
 
 	using TrackIt.Core.BOM.Administration;
