@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using TrackIt.Core.BOM.HelpDesk;
 using TrackIt.Core.Credential;
@@ -63,10 +64,7 @@ namespace TrackIt.Business.HelpDesk
         {
             ValueUtility.AssertNotNullObject("session", session);
 
-            Dictionary<DayOfWeek, (TimeSpan Open, TimeSpan Close)> schedule = obeyOperatingHours
-                ? session.Read("select * from OperatingHours", r => (Day: (DayOfWeek)r.GetInt("DayOfWeek"), Open: TimeSpan.Parse(r.GetString("OpenTime")), Close: TimeSpan.Parse(r.GetString("CloseTime"))))
-                    .ToDictionary(h => h.Day, h => (h.Open, h.Close))
-                : null;
+            Dictionary<DayOfWeek, (TimeSpan Open, TimeSpan Close)> schedule = obeyOperatingHours ? ReadOperatingHours(session) : null;
             if (schedule == null || schedule.Count == 0)
             {
                 return start.AddDays(days).AddHours(hours).AddMinutes(minutes);
@@ -100,6 +98,15 @@ namespace TrackIt.Business.HelpDesk
 
         public void Dispose()
         {
+        }
+
+        private static Dictionary<DayOfWeek, (TimeSpan Open, TimeSpan Close)> ReadOperatingHours(DBSession session)
+        {
+            return session.Read("select * from OperatingHours", r => (
+                    Day: (DayOfWeek)r.GetInt("DayOfWeek"),
+                    Open: TimeSpan.Parse(r.GetString("OpenTime"), CultureInfo.InvariantCulture),
+                    Close: TimeSpan.Parse(r.GetString("CloseTime"), CultureInfo.InvariantCulture)))
+                .ToDictionary(h => h.Day, h => (h.Open, h.Close));
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using TrackIt.Core.Credential;
 using TrackIt.Utility.Common;
@@ -43,21 +44,25 @@ namespace TrackIt.Core.DataAccess
             _connection.Dispose();
         }
 
-        internal SqliteDataReader ExecuteReader(string sql, params object[] values)
+        internal void ExecuteReader(string sql, Action<SqliteDataReader> read, params object[] values)
         {
-            return CreateCommand(sql, values).ExecuteReader();
+            using (SqliteCommand command = CreateCommand(sql, values))
+            using (SqliteDataReader reader = command.ExecuteReader())
+            {
+                read(reader);
+            }
         }
 
         internal List<T> Read<T>(string sql, Func<IDataRecord, T> map, params object[] values)
         {
             var rows = new List<T>();
-            using (SqliteDataReader reader = ExecuteReader(sql, values))
+            ExecuteReader(sql, reader =>
             {
                 while (reader.Read())
                 {
                     rows.Add(map(reader));
                 }
-            }
+            }, values);
             return rows;
         }
 
@@ -86,7 +91,7 @@ namespace TrackIt.Core.DataAccess
             command.CommandText = sql;
             for (int i = 0; i < values.Length; i++)
             {
-                object value = values[i] is DateTime date ? date.ToString(StoredDateTimeFormat) : values[i];
+                object value = values[i] is DateTime date ? date.ToString(StoredDateTimeFormat, CultureInfo.InvariantCulture) : values[i];
                 command.Parameters.AddWithValue("@p" + i, value ?? DBNull.Value);
             }
             return command;
@@ -115,7 +120,7 @@ namespace TrackIt.Core.DataAccess
         public static DateTime? GetNullableDateTime(this IDataRecord record, string name)
         {
             object value = record[name];
-            return value is DBNull ? (DateTime?)null : DateTime.Parse(Convert.ToString(value));
+            return value is DBNull ? (DateTime?)null : DateTime.Parse(Convert.ToString(value), CultureInfo.InvariantCulture);
         }
     }
 }

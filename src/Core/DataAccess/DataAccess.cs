@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Microsoft.Data.Sqlite;
 using TrackIt.Utility.Common;
 
 namespace TrackIt.Core.DataAccess
@@ -27,7 +26,7 @@ namespace TrackIt.Core.DataAccess
             ValueUtility.AssertNotEmptyOrNullString("tableName", tableName);
 
             var table = new DataTable(tableName);
-            using (SqliteDataReader reader = session.ExecuteReader(sql, values))
+            session.ExecuteReader(sql, reader =>
             {
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
@@ -39,7 +38,7 @@ namespace TrackIt.Core.DataAccess
                     reader.GetValues(row);
                     table.Rows.Add(row);
                 }
-            }
+            }, values);
 
             var dataSet = new DataSet();
             dataSet.Tables.Add(table);

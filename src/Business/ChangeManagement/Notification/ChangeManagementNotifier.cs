@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
@@ -114,7 +115,7 @@ namespace TrackIt.Business.ChangeManagement.Notification
             object[] values =
             {
                 requestForChange.Id, requestForChange.WorkOrderId, policy.Name, requestForChange.Status,
-                requestForChange.DueDate.HasValue ? requestForChange.DueDate.Value.ToString("yyyy-MM-dd HH:mm") : "none", recipientName
+                requestForChange.DueDate.HasValue ? requestForChange.DueDate.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : "none", recipientName
             };
             return new Message { From = fromAddress, Subject = string.Format(template.Subject, values), Body = string.Format(template.Body, values) };
         }
