@@ -40,12 +40,13 @@ namespace TrackIt.Business.ChangeManagement.Tests
                 var changeManagement = database.ChangeManagement;
                 RequestForChange applied = database.Apply(database.SavePolicy(2, 2, 3), TestDatabase.MailServer);
                 int decisionId = applied.Decisions[0].Id;
-                database.Execute("insert into DecisionNote (DecisionId, CreatedBy, CreatedDate, NoteText) values (" + decisionId + ", 'Bob Reviewer', '2020-01-01 08:00:00', 'First look')");
-                changeManagement.ApproveRequestForChange(database.Session, decisionId, 2, "Bob Reviewer", "Looks good");
+                changeManagement.RequestInformation(database.Session, decisionId, 2, "Bob Reviewer", "Which maintenance window?");
+                changeManagement.RespondToInformationRequest(database.Session, decisionId, "Ann Admin", "Sunday night.");
+                changeManagement.ApproveRequestForChange(database.Session, decisionId, 2, "Bob Reviewer", "Fine by me.");
 
                 Assert.Equal(applied.Id, changeManagement.GetRequestForChange(database.Session, applied.Id).Id);
                 Decision decision = changeManagement.GetDecision(database.Session, decisionId);
-                Assert.Equal(new[] { "Looks good", "First look" }, decision.Notes.ConvertAll(n => n.NoteText));
+                Assert.Equal(new[] { "Fine by me.", "Sunday night.", "Which maintenance window?" }, decision.Notes.ConvertAll(n => n.NoteText));
 
                 IList found = changeManagement.FindRequestForChangesByWorkOrderIdList(database.Session, new ArrayList { 100, 102 });
                 Assert.Equal(applied.Id, Assert.IsType<RequestForChange>(Assert.Single(found)).Id);

@@ -121,9 +121,10 @@ namespace TrackIt.Core.BOM.ChangeManagement
             PropertyDescriptor property = TypeDescriptor.GetProperties(typeof(DecisionNote))[propertyName];
             ValueUtility.AssertNotNullObject("propertyName", property);
 
+            // Dates are stored to the second, so ties fall back on Id, the order the notes were made in.
             List<DecisionNote> sorted = direction == ListSortDirection.Ascending
-                ? this.OrderBy(n => property.GetValue(n)).ToList()
-                : this.OrderByDescending(n => property.GetValue(n)).ToList();
+                ? this.OrderBy(n => property.GetValue(n)).ThenBy(n => n.Id).ToList()
+                : this.OrderByDescending(n => property.GetValue(n)).ThenByDescending(n => n.Id).ToList();
             Clear();
             AddRange(sorted);
         }
