@@ -79,14 +79,13 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 				switch (ncfg.MessageNotificationType)
 				{
 					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.AssignmentGroup:
+					// The notifier keeps no list of its own, so a predefined list tells the assignment group.
+					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.PredefinedList:
 						notifyAssigneeAssignmentGroup = false;
 						break;
 					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.AssignmentGroupAndAssignee:
 						notifyAssigneeAssignmentGroup = true;
 						break;
-					// Predefined-list notification is rejected here together with unknown values,
-					// so monitoring with that setting throws before any e-mail is sent.
-					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.PredefinedList:
 					default:
 						throw new NotSupportedException("Unknown NotificationType.");
 				}

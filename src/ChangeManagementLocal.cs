@@ -42,6 +42,8 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
     private static IInstanceCreationStrategy CreationStrategy;
 
+    private static InstanceCreationStrategyType CreationStrategyType;
+
     private static bool IsCreationStrategyInitialized;
 
     private static bool _logOnDisposeError = true;
@@ -1030,10 +1032,10 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
           {
             // Get the implementation class and instance creation strategy from configuration
             ImplementationClassName = ConfigurationManager.DeploymentSpec.ImplementationClass;
-            // creationStrategyType is assigned only on the thread that does the first
-            // initialization. Every later call keeps Unknown, and that Unknown is what gets
-            // stamped on the instance further down.
+            // Kept in the static as well: later calls skip this block, and their instances are
+            // stamped with the static further down.
             creationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
+            CreationStrategyType = creationStrategyType;
 
             // Get the component framework configuration section
             ConfigurationSection connection = RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
@@ -1053,22 +1055,23 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
             Log.Debug(  ServiceLoggingCategory
                       , "Using " + CreationStrategy + " to obtain instance of ChangeManagementImpl");
+
+            // For a singleton, the shared instance is initialized once, under the lock, with the
+            // credentials of whichever wrapper gets here first. Later wrappers receive the same
+            // object without another OnInit call.
+            if (CreationStrategy is SingletonInstanceCreationStrategy)
+            {
+              // If the creation strategy is singleton, the instance should be created/initialized here.
+              // The next time we call _creationStrategy.GetInstance we will get the singleton instance.
+              instance = (ChangeManagementImpl)CreationStrategy.GetInstance(ImplementationClassName);
+              instance.OnInit(this._credentials);
+            }
           }
           // This check runs even when another thread did the initialization, so a strategy that is
           // still null stops setup here instead of at GetInstance.
           if (CreationStrategy == null)
             throw new ChangeManagementException(ErrorCode.ComponentInitializationError, "ChangeManagement Strategy");
 
-          // For a singleton, the shared instance is initialized once, under the lock, with the
-          // credentials of whichever wrapper gets here first. Later wrappers receive the same
-          // object without another OnInit call.
-          if (CreationStrategy is SingletonInstanceCreationStrategy)
-          {
-            // If the creation strategy is singleton, the instance should be created/initialized here.
-            // The next time we call _creationStrategy.GetInstance we will get the singleton instance.
-            instance = (ChangeManagementImpl)CreationStrategy.GetInstance(ImplementationClassName);
-            instance.OnInit(this._credentials);
-          }
           // This is set only after CreationStrategy and any singleton setup are complete, so
           // threads that skip the lock see a usable strategy. If anything above throws, the flag
           // stays false and the next call tries again.
@@ -1089,7 +1092,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
           instance.OnInit(this._credentials);
       }
       // The ChangeManagementImpl instance must know about the creation strategy
-      instance.CreationStrategyType = creationStrategyType;
+      instance.CreationStrategyType = CreationStrategyType;
       
       return instance;
     }

@@ -39,6 +39,13 @@ namespace TrackIt.Business.ChangeManagement.Tests
                 Assert.StartsWith("TrackIt.Business.ChangeManagement.ChangeManagementImpl.ChangeManagementImpl,", information.ImplementationClass);
                 Assert.Equal(typeof(ChangeManagementLocal).Assembly.GetName().Version.ToString(), information.AssemblyVersion);
 
+                using (var second = new ChangeManagementLocal())
+                {
+                    second.OnInit(database.Credentials);
+                }
+                var singleton = (IComponentImpl)new SingletonInstanceCreationStrategy().GetInstance(information.ImplementationClass);
+                Assert.Equal(InstanceCreationStrategyType.Singleton, singleton.CreationStrategyType);
+
                 changeManagement.OnRegister();
                 changeManagement.OnReinit(database.Credentials);
                 changeManagement.OnRelease();

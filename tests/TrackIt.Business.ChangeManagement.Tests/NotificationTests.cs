@@ -77,6 +77,7 @@ namespace TrackIt.Business.ChangeManagement.Tests
         [Theory]
         [InlineData(NotificationType.AssignmentGroup, "To: ann@example.test, bob@example.test")]
         [InlineData(NotificationType.AssignmentGroupAndAssignee, "To: ann@example.test, bob@example.test, eve@example.test")]
+        [InlineData(NotificationType.PredefinedList, "To: ann@example.test, bob@example.test")]
         public void MonitorTellsOfAnOverdueRequestOnceAndStampsIt(NotificationType notificationType, string expectedTo)
         {
             using (var database = new TestDatabase())
