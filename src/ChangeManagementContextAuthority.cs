@@ -33,7 +33,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 			ValueUtility.AssertNotNullObject("policy", policy);
 			ValueUtility.AssertNotNullObject("ruleArgs", ruleArgs);
 
-			DBSession ctx = ruleArgs.DBSession;
+			DBSession dbSession = ruleArgs.DBSession;
 			// Both casts throw if the policy or arguments do not belong to the change-management
 			// context.
 			ChangeManagementPolicy changeManagementPolicy = (ChangeManagementPolicy)policy;
@@ -45,11 +45,11 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 					throw new NotSupportedException("ExecutionReason.ContextSpecific is not supported.");
 				case ExecutionReason.InitialPolicyApplication:
 					WorkOrder workOrder = changeManagementRuleArgs.WorkOrder;
-					ExecuteInitialPolicyApplication(ctx, changeManagementPolicy, workOrder);
+					ExecuteInitialPolicyApplication(dbSession, changeManagementPolicy, workOrder);
 					break;
 				case ExecutionReason.Monitoring:
 					var requestForChange = changeManagementRuleArgs.RequestForChange;
-					ExecuteMonitoring(ctx, changeManagementPolicy, requestForChange);
+					ExecuteMonitoring(dbSession, changeManagementPolicy, requestForChange);
 					break;
 				default:
 					throw new NotSupportedException("Unknown ExecutionReason.");
@@ -57,44 +57,40 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
 			// Reached only when the reason is initial application or monitoring; every other
 			// reason throws above.
-			var result = new ExecutionResult(
+			return new ExecutionResult(
 							policy.Name,
 							policy.Id,
 							ExecutionResultType.Success,
 							true,
 							true);
-
-			return result;
 		}
 
 		private void ExecuteMonitoring(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy, RequestForChange requestForChange)
 		{
-			var ncfg = RequestForChangeMonitor.RequestForChangeMonitorConfiguration;
+			var monitorConfiguration = RequestForChangeMonitor.RequestForChangeMonitorConfiguration;
 
-			if (!ncfg.EnableNotifications)
+			if (!monitorConfiguration.EnableNotifications)
 				Log.Debug("Notifications disabled in HelpDesk configuration.");
 			else
 			{
 				bool notifyAssigneeAssignmentGroup;
-				switch (ncfg.MessageNotificationType)
+				switch (monitorConfiguration.MessageNotificationType)
 				{
-					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.AssignmentGroup:
+					case NotificationType.AssignmentGroup:
 					// The notifier keeps no list of its own, so a predefined list tells the assignment group.
-					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.PredefinedList:
+					case NotificationType.PredefinedList:
 						notifyAssigneeAssignmentGroup = false;
 						break;
-					case TrackIt.Core.ServiceManagement.HelpDesk.Monitoring.NotificationType.AssignmentGroupAndAssignee:
+					case NotificationType.AssignmentGroupAndAssignee:
 						notifyAssigneeAssignmentGroup = true;
 						break;
 					default:
 						throw new NotSupportedException("Unknown NotificationType.");
 				}
 
-				EmailNotificationsConfiguration emaicfg = RequestForChangeMonitor.EmailNotificationsConfiguration;
+				EmailNotificationsConfiguration emailConfiguration = RequestForChangeMonitor.EmailNotificationsConfiguration;
 
-				string sFromAddress = emaicfg.FromAddress;
-				string sFromAddressDisplayName = emaicfg.FromAddressDisplayName;
-				FromAddress fromAddress = new FromAddress(sFromAddress, sFromAddressDisplayName);
+				FromAddress fromAddress = new FromAddress(emailConfiguration.FromAddress, emailConfiguration.FromAddressDisplayName);
 
 				var notifier = new ChangeManagementNotifier(dbSession, fromAddress, notifyAssigneeAssignmentGroup, changeManagementPolicy, requestForChange);
 				notifier.Notify();
@@ -118,7 +114,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
 			DateTime? dueDate = CalculateDueDate(dbSession, createDate, changeManagementPolicy);
 
-			var rfc = TrackIt.Core.BOM.ChangeManagement.RequestForChange.BuildRequestForChange(changeManagementPolicy,
+			var rfc = RequestForChange.BuildRequestForChange(changeManagementPolicy,
 				workOrder, createDate, DateTimeType.ServerLocal, dueDate, DateTimeType.ServerLocal);
 
 			RequestForChangeDAO.Instance().Create(dbSession, rfc);
