@@ -35,7 +35,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
     /// from the per-thread credential map and the cached component credentials, so one instance
     /// serves concurrent calls.
     /// </summary>
-    internal sealed class ChangeManagementImpl : ChangeManagement, TrackIt.Framework.Component.IComponentImpl
+    internal sealed class ChangeManagementImpl : ChangeManagement, IComponentImpl
     {
 
         private bool _isInitialized = false;
@@ -50,8 +50,8 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
         private Dictionary<int, SecurityCredentials> ThreadingContextMap = new Dictionary<int, SecurityCredentials>();
         private object ContextMapLock = new object();
 
-        private const int ReassignDecisionReviewerNoteTextMetdataId = 5865;
-        private const int PolicyInfoFormatMetdataId = 6051;
+        private const int ReassignDecisionReviewerNoteTextMetadataId = 5865;
+        private const int PolicyInfoFormatMetadataId = 6051;
 
         #region Where used
         public override bool HasPendingRequestForChange(DBSession dbSession, int workOrderId)
@@ -60,8 +60,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
             // A work order counts as pending when the DAO reports at least one pending request.
             int count = (int)RequestForChangeDAO.Instance().GetPendingRequestForChangeCount(dbSession, workOrderId);
-            bool hasPendingRequestForChange = count > 0 ? true : false;
-            return hasPendingRequestForChange;
+            return count > 0;
         }
 
         public override bool IsChangeControlled(DBSession dbSession, int workOrderId)
@@ -71,8 +70,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
             // Unlike HasPendingRequestForChange, this counts every request for the work order,
             // whatever its state.
             int count = (int)RequestForChangeDAO.Instance().GetRequestForChangeCount(dbSession, workOrderId);
-            bool isChangeControlled = count > 0 ? true : false;
-            return isChangeControlled;
+            return count > 0;
         }
 
         public override bool IsChangeControlled(DBSession dbSession, WorkOrder workOrder)
@@ -261,8 +259,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
         {
             ValueUtility.AssertNotNullObject("dbSession", dbSession);
 
-            RequestForChange requestForChange = null;
-            requestForChange = GetRequestForChange(dbSession, requestForChangeId);
+            RequestForChange requestForChange = GetRequestForChange(dbSession, requestForChangeId);
             ChangeManagementNotifier.SendReviewersManualEmail(dbSession, requestForChange);
         }
 
@@ -286,7 +283,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 
             string originalApprover = decision.DecisionReviewerFullName;
             string newApprover = user.FullName;
-            string noteText = Localization.GetDefaultLocalizer().GetLabelLocalized(ReassignDecisionReviewerNoteTextMetdataId);
+            string noteText = Localization.GetDefaultLocalizer().GetLabelLocalized(ReassignDecisionReviewerNoteTextMetadataId);
             // In the localized label, {0} is the previous reviewer and {1} the new one.
             noteText = string.Format(noteText, originalApprover, newApprover);
                  
@@ -573,7 +570,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
                 // Label placeholders: {0} name, {1} days, {2} hours, {3} instructions, {4}
                 // reviewers, {5} required approvals.
                 string policyPreview = string.Format(
-                    Localization.GetDefaultLocalizer().GetLabelLocalized(PolicyInfoFormatMetdataId),
+                    Localization.GetDefaultLocalizer().GetLabelLocalized(PolicyInfoFormatMetadataId),
                     policy.Name,
                     policy.TimeToApprovalDays,
 		            policy.TimeToApprovalHours,
