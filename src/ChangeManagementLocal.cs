@@ -633,16 +633,16 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
       }
     }
 
-    public override void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy)
+    public override void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy)
     {
       try
       {
         Stopwatch startTime = Log.TraceIn(ServiceLoggingCategory);
         if (Observer != null)
-          Observer.PreDeleteChangeManagementPolicy(dbSession, workOrderLifecyclePolicy);
-      _interceptor.DeleteChangeManagementPolicy(dbSession,workOrderLifecyclePolicy);
+          Observer.PreDeleteChangeManagementPolicy(dbSession, changeManagementPolicy);
+      _interceptor.DeleteChangeManagementPolicy(dbSession,changeManagementPolicy);
         if (Observer != null)
-          Observer.PostDeleteChangeManagementPolicy(dbSession, workOrderLifecyclePolicy);
+          Observer.PostDeleteChangeManagementPolicy(dbSession, changeManagementPolicy);
         Log.TraceOut(ServiceLoggingCategory, startTime);
       }
       catch (BaseException)
@@ -1017,8 +1017,6 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
     {
       ChangeManagementImpl instance = null;
       
-      InstanceCreationStrategyType creationStrategyType = InstanceCreationStrategyType.Unknown;
-      
       // Secure CreationStrategy initialization
       if (!IsCreationStrategyInitialized)
       {
@@ -1032,18 +1030,17 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
           {
             // Get the implementation class and instance creation strategy from configuration
             ImplementationClassName = ConfigurationManager.DeploymentSpec.ImplementationClass;
-            // Kept in the static as well: later calls skip this block, and their instances are
-            // stamped with the static further down.
-            creationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
-            CreationStrategyType = creationStrategyType;
+            // Kept in a static: later calls skip this block, and their instances are stamped with
+            // it further down.
+            CreationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
 
             // Get the component framework configuration section
-            ConfigurationSection connection = RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
+            ConfigurationSection componentFrameworkSection = RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
 
             // Pick the creation strategy class name stored in the configuration file
             string instanceCreationStrategyClassName =
-              connection.GetParameter(Enum.GetName(typeof(InstanceCreationStrategyType), creationStrategyType) +
-                                      "InstanceCreationStrategy").
+              componentFrameworkSection.GetParameter(Enum.GetName(typeof(InstanceCreationStrategyType), CreationStrategyType) +
+                                                     "InstanceCreationStrategy").
                 GetAttribute("Class").Value;
 
             // Initialize an instance of the instance strategy class
@@ -1062,7 +1059,7 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
             if (CreationStrategy is SingletonInstanceCreationStrategy)
             {
               // If the creation strategy is singleton, the instance should be created/initialized here.
-              // The next time we call _creationStrategy.GetInstance we will get the singleton instance.
+              // The next time we call CreationStrategy.GetInstance we will get the singleton instance.
               instance = (ChangeManagementImpl)CreationStrategy.GetInstance(ImplementationClassName);
               instance.OnInit(this._credentials);
             }
@@ -1079,14 +1076,14 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
         }
       }
 
-      // Create the instance. At this point CreationSTrategy has already been initialized
+      // Create the instance. At this point CreationStrategy has already been initialized
       // so calls to CreationStrategy.GetInstance do not require a lock
       if (instance == null)
       {
         // Reached when the strategy was already set up earlier, or when the strategy is not a
         // singleton.
         instance = (ChangeManagementImpl)CreationStrategy.GetInstance(ImplementationClassName);
-        // If the creation strategy is AlwaysCreate we will get a brand new instance first time we call _creationStrategy.GetInstance.
+        // If the creation strategy is AlwaysCreate we will get a brand new instance first time we call CreationStrategy.GetInstance.
         // Each subsequent call will yield the created instance until the automatic recycling mechanism replaces it with a new one.
         if (CreationStrategy is AlwaysCreateInstanceCreationStrategy)
           instance.OnInit(this._credentials);

@@ -223,8 +223,8 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 		/// as the variant that takes a note.
 		/// </summary>
 		[DebuggerNonUserCode()]
-		public void ApproveRequestForChange(TrackIt.Core.Credential.SecurityCredentials credentials,
-		                                    TrackIt.Core.DataAccess.DBSession dbSession,
+		public void ApproveRequestForChange(SecurityCredentials credentials,
+		                                    DBSession dbSession,
 		                                    int decisionId,
 		                                    int userId,
 		                                    string noteCreatedBy)
@@ -496,13 +496,13 @@ namespace TrackIt.Business.ChangeManagement.ChangeManagementImpl
 		[DebuggerNonUserCode()]
 		public void DeleteChangeManagementPolicy(SecurityCredentials credentials,
 		                                         DBSession dbSession,
-		                                         ChangeManagementPolicy workOrderLifecyclePolicy)
+		                                         ChangeManagementPolicy changeManagementPolicy)
 		{
 			try
 			{
 				impl.SetClientCredentialsInContext(credentials);
 
-				impl.DeleteChangeManagementPolicy(dbSession, workOrderLifecyclePolicy);
+				impl.DeleteChangeManagementPolicy(dbSession, changeManagementPolicy);
 			}
 			finally
 			{
